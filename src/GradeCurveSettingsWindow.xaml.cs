@@ -1,0 +1,352 @@
+/*
+ * Lets a user shape a curve of minimum scores for one course offering's letter grades, then save
+ * it. LoadSettings fills the N1/N2 boxes, the end-grade combo and one adjustment row per non-F
+ * grade from the stored settings, then computes once. Every input handler ends in
+ * RecalculateThresholds, which writes AdjustedThreshold on the shared _adjustments rows and then
+ * redraws the chart from those same rows. Save rebuilds a settings object from the boxes, _offset
+ * and the rows and hands it to the service.
+ */
+using System;
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using GradeManagerWpf.Models;
+using GradeManagerWpf.Services;
+using OxyPlot;
+using OxyPlot.Axes;
+using OxyPlot.Series;
+
+namespace GradeManagerWpf;
+
+public partial class GradeCurveSettingsWindow : Window
+{
+    private readonly GradeCurveService _gradeCurveService = new();
+    private readonly LetterGradeService _letterGradeService = new();
+    /// <summary>
+    /// One row per non-F grade; later code finds rows with First by LetterGrade, so every grade the
+    /// service returns must have a row here or First throws.
+    /// </summary>
+    private readonly ObservableCollection<GradeCurveAdjustmentItem> _adjustments = new();
+    private readonly PlotModel _curvePlotModel = new();
+    private readonly long _offeringId;
+    /// <summary>
+    /// Whole-curve shift in points, added to every curved threshold; it is loaded from settings and
+    /// reset to 0 when the end grade changes.
+    /// </summary>
+    private int _offset;
+    /// <summary>
+    /// True while code sets controls, because those sets raise TextChanged and SelectionChanged;
+    /// without it a recalculation would run on half-loaded values, such as a new N1 with the old
+    /// N2.
+    /// </summary>
+    private bool _suspendRecalculation;
+
+    public GradeCurveSettingsWindow(long offeringId)
+    {
+        InitializeComponent();
+        _offeringId = offeringId;
+        CurveChart.Model = _curvePlotModel;
+        LoadSettings();
+    }
+
+    private void LoadSettings()
+    {
+        _suspendRecalculation = true;
+
+        var settings = _gradeCurveService.GetSettings(_offeringId);
+        _offset = settings.Offset;
+        N1TextBox.Text = settings.N1.ToString(CultureInfo.InvariantCulture);
+        N2TextBox.Text = settings.N2.ToString(CultureInfo.InvariantCulture);
+
+        var distributedGrades = _letterGradeService.GetAllLetterGrades()
+            .Where(g => g.LetterGrade != "F")
+            .ToList();
+
+        DistributionEndComboBox.ItemsSource = distributedGrades
+            .Select(g => g.LetterGrade)
+            .ToList();
+        // A stored end grade missing from the list falls back to "D"; if "D" is missing too,
+        // nothing is selected and RecalculateThresholds returns early.
+        DistributionEndComboBox.SelectedItem = distributedGrades.Any(g => g.LetterGrade == settings.DistributionEndGrade)
+            ? settings.DistributionEndGrade
+            : "D";
+
+        foreach (var grade in distributedGrades)
+        {
+            // Grades with no stored offset start with an adjustment of 0.
+            _adjustments.Add(new GradeCurveAdjustmentItem
+            {
+                LetterGrade = grade.LetterGrade,
+                OriginalMinimum = grade.MinimumScore,
+                Adjustment = settings.GradeOffsets.TryGetValue(grade.LetterGrade, out var adjustment) ? adjustment : 0,
+            });
+        }
+
+        AdjustmentsList.ItemsSource = _adjustments;
+        _suspendRecalculation = false;
+        RecalculateThresholds();
+    }
+
+    private void RecalculateThresholds()
+    {
+        if (_suspendRecalculation)
+        {
+            return;
+        }
+
+        // Unparsable text, such as an empty box, or no selection leaves the previous thresholds
+        // and chart unchanged.
+        if (!decimal.TryParse(N1TextBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var n1)
+            || !decimal.TryParse(N2TextBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var n2)
+            || DistributionEndComboBox.SelectedItem is not string endGrade)
+        {
+            return;
+        }
+
+        // Zero or negative exponents are rejected; an N1 of 0 would divide by zero in 1/n1.
+        if (n1 <= 0m || n2 <= 0m)
+        {
+            return;
+        }
+
+        var grades = _letterGradeService.GetAllLetterGrades()
+            .Where(g => g.LetterGrade != "F")
+            .ToList();
+
+        var endIndex = grades.FindIndex(g => g.LetterGrade == endGrade);
+        if (endIndex < 0)
+        {
+            return;
+        }
+
+        // Only grades up to and including the end grade are spread along the curve; the ones after
+        // it are handled below.
+        var distributedGrades = grades.Take(endIndex + 1).ToList();
+        var aMinimum = (decimal)distributedGrades[0].MinimumScore;
+        var minimumGradeScore = (decimal)distributedGrades[^1].MinimumScore;
+        var distributedCount = distributedGrades.Count;
+
+        // The curve runs from the first grade's minimum down to the end grade's minimum: threshold
+        // = min + (first - min) * (1 - r^N2)^(1/N1) + offset + adjustment, with r =
+        // index/(count-1). With N1 = N2 = 1, four grades, first 90 and min 60, r is 0, 1/3, 2/3, 1
+        // and the thresholds are 90, 80, 70, 60.
+        for (var index = 0; index < distributedCount; index++)
+        {
+            var adjustmentItem = _adjustments.First(a => a.LetterGrade == distributedGrades[index].LetterGrade);
+            decimal theoreticalMinimum;
+
+            // With one curved grade, only the overall offset is added here; the row's own
+            // adjustment is not.
+            if (distributedCount == 1)
+            {
+                theoreticalMinimum = aMinimum + _offset;
+            }
+            else
+            {
+                var ratio = (decimal)index / (distributedCount - 1);
+                // The powers are computed in double, then converted back to decimal for the sum.
+                var normalizedInverseCdf = Math.Pow(1 - Math.Pow((double)ratio, (double)n2), 1.0 / (double)n1);
+                theoreticalMinimum = minimumGradeScore
+                    + ((aMinimum - minimumGradeScore) * (decimal)normalizedInverseCdf)
+                    + _offset
+                    + adjustmentItem.Adjustment;
+            }
+
+            adjustmentItem.AdjustedThreshold = theoreticalMinimum;
+        }
+
+        // Grades past the end grade take the end grade's adjusted threshold plus their own
+        // adjustment; the offset is not added again because it is already in that threshold. For
+        // example, an end threshold of 62 and an adjustment of -1 give 61.
+        if (endIndex < grades.Count - 1)
+        {
+            var endAdjustedThreshold = _adjustments.First(a => a.LetterGrade == grades[endIndex].LetterGrade).AdjustedThreshold;
+
+            foreach (var grade in grades.Skip(endIndex + 1))
+            {
+                var adjustmentItem = _adjustments.First(a => a.LetterGrade == grade.LetterGrade);
+                adjustmentItem.AdjustedThreshold = endAdjustedThreshold + adjustmentItem.Adjustment;
+            }
+        }
+
+        // Regenerates the list rows so the new AdjustedThreshold values are shown.
+        AdjustmentsList.Items.Refresh();
+        UpdateCurveChart();
+    }
+
+    /// <summary>
+    /// Plots every non-F grade, including those past the end grade, at its list position against
+    /// its AdjustedThreshold, on a fixed 0 to 100 score axis.
+    /// </summary>
+    private void UpdateCurveChart()
+    {
+        var grades = _letterGradeService.GetAllLetterGrades()
+            .Where(g => g.LetterGrade != "F")
+            .ToList();
+
+        var categoryAxis = new CategoryAxis
+        {
+            Position = AxisPosition.Bottom,
+            Title = "Letter Grade",
+            MajorGridlineStyle = LineStyle.None,
+        };
+        foreach (var grade in grades)
+        {
+            categoryAxis.Labels.Add(grade.LetterGrade);
+        }
+
+        var linearAxis = new LinearAxis
+        {
+            Position = AxisPosition.Left,
+            Title = "Minimum Score",
+            Minimum = 0,
+            Maximum = 100,
+            MajorStep = 10,
+            MajorGridlineStyle = LineStyle.Dash,
+            MajorGridlineColor = OxyColors.LightGray,
+            MinorGridlineStyle = LineStyle.None,
+        };
+
+        var lineSeries = new LineSeries
+        {
+            Title = "Minimum Score",
+            Color = OxyColors.DodgerBlue,
+            StrokeThickness = 2.0,
+            MarkerType = MarkerType.Circle,
+            MarkerSize = 4,
+            MarkerFill = OxyColors.DodgerBlue,
+            MarkerStroke = OxyColors.DodgerBlue,
+            MarkerStrokeThickness = 1.0,
+        };
+
+        for (var index = 0; index < grades.Count; index++)
+        {
+            var adjustmentItem = _adjustments.First(a => a.LetterGrade == grades[index].LetterGrade);
+            lineSeries.Points.Add(new DataPoint(index, (double)adjustmentItem.AdjustedThreshold));
+        }
+
+        // Axes and series are rebuilt on every call, so they are cleared first to avoid stacking;
+        // InvalidatePlot(true) makes the view reread the points.
+        _curvePlotModel.Series.Clear();
+        _curvePlotModel.Axes.Clear();
+        _curvePlotModel.Axes.Add(categoryAxis);
+        _curvePlotModel.Axes.Add(linearAxis);
+        _curvePlotModel.Series.Add(lineSeries);
+        _curvePlotModel.InvalidatePlot(true);
+    }
+
+    private void CurveParameter_TextChanged(object sender, TextChangedEventArgs e)
+    {
+        RecalculateThresholds();
+    }
+
+    private void CurveParameter_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_suspendRecalculation)
+        {
+            return;
+        }
+
+        // Changing the end grade discards the overall shift but keeps the per-grade adjustments.
+        _offset = 0;
+        RecalculateThresholds();
+    }
+
+    private void GradeUp_Click(object sender, RoutedEventArgs e)
+    {
+        ChangeIndividualAdjustment(sender, 1);
+    }
+
+    private void GradeDown_Click(object sender, RoutedEventArgs e)
+    {
+        ChangeIndividualAdjustment(sender, -1);
+    }
+
+    private void ChangeIndividualAdjustment(object sender, int amount)
+    {
+        // In the row template each button's DataContext is that row's adjustment item.
+        if (sender is not Button button || button.DataContext is not GradeCurveAdjustmentItem adjustmentItem)
+        {
+            return;
+        }
+
+        adjustmentItem.Adjustment += amount;
+        RecalculateThresholds();
+    }
+
+    private void AllUp_Click(object sender, RoutedEventArgs e)
+    {
+        _offset++;
+        RecalculateThresholds();
+    }
+
+    private void AllDown_Click(object sender, RoutedEventArgs e)
+    {
+        _offset--;
+        RecalculateThresholds();
+    }
+
+    private void Default_Click(object sender, RoutedEventArgs e)
+    {
+        // Suspended so the three control changes below compute only once, at the end, with all the
+        // defaults in place.
+        _suspendRecalculation = true;
+        N1TextBox.Text = "1";
+        N2TextBox.Text = "1";
+        _offset = 0;
+        DistributionEndComboBox.SelectedItem = "D";
+
+        foreach (var adjustmentItem in _adjustments)
+        {
+            adjustmentItem.Adjustment = 0;
+        }
+
+        _suspendRecalculation = false;
+        RecalculateThresholds();
+    }
+
+    private void Save_Click(object sender, RoutedEventArgs e)
+    {
+        // Checked again here because RecalculateThresholds skips bad input silently, while saving
+        // should tell the user.
+        if (!decimal.TryParse(N1TextBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var n1)
+            || !decimal.TryParse(N2TextBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var n2))
+        {
+            MessageBox.Show("Please enter valid numeric values.", "Invalid Settings", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        if (n1 <= 0m || n2 <= 0m)
+        {
+            MessageBox.Show("N1 and N2 must be greater than zero.", "Invalid Settings", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        if (DistributionEndComboBox.SelectedItem is not string endGrade)
+        {
+            return;
+        }
+
+        // GradeOffsets stores every row's adjustment, including rows past the end grade.
+        var settings = new GradeCurveSettings
+        {
+            N1 = n1,
+            N2 = n2,
+            Offset = _offset,
+            DistributionEndGrade = endGrade,
+            GradeOffsets = _adjustments.ToDictionary(item => item.LetterGrade, item => item.Adjustment),
+        };
+
+        _gradeCurveService.SaveSettings(_offeringId, settings);
+        // Only Save sets DialogResult; Cancel closes without setting it.
+        DialogResult = true;
+        Close();
+    }
+
+    private void Cancel_Click(object sender, RoutedEventArgs e)
+    {
+        Close();
+    }
+}
