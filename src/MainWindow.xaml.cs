@@ -257,10 +257,10 @@ public partial class MainWindow : Window
 
         try
         {
-            // The returned id is discarded. The refresh below goes through the double-click
+            // AddAssessment returns nothing. The refresh below goes through the double-click
             // handler, which ignores its event arguments, reloads whichever course node is
             // currently selected in the tree and also closes the right panel.
-            _ = _assessmentService.AddAssessment(
+            _assessmentService.AddAssessment(
                 _selectedOfferingId.Value,
                 window.AssessmentName,
                 window.AssessmentWeight,

@@ -20,7 +20,9 @@ namespace GradeManagerWpf.Services
 {
     public class CourseSyllabusService
     {
-        private const string ApiUrl = "https://solvivo.org/GradeManagerAPI/get_course_syllabus.php";
+        private static string ApiUrl =>
+            (Environment.GetEnvironmentVariable("GRADE_MANAGER_API_URL")
+             ?? "https://solvivo.org/GradeManagerAPI") + "/get_course_syllabus.php";
 
         /// <summary>
         /// One static client serves every call. A request that runs past 15 seconds makes SendAsync

@@ -24,8 +24,9 @@ public class SyncService
     /// </summary>
     private static readonly HttpClient _httpClient = new();
 
-    private const string SyncUrl =
-        "https://grades.example/GradeManagerAPI/sync_offering.php";
+    private static string SyncUrl =>
+        (Environment.GetEnvironmentVariable("GRADE_MANAGER_API_URL")
+         ?? "https://grades.example/GradeManagerAPI") + "/sync_offering.php";
 
     /// <summary>
     /// Supplies the stored curve settings and adjusted thresholds that GetGradeCurve reads, and is

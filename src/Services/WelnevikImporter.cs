@@ -463,7 +463,7 @@ namespace GradeManagerWpf.Services
                         }
 
                         // Only the enrollment link is removed. The student stays in the directory,
-                        // and this code leaves their attendance or assessment rows untouched.
+                        // and the schema's cascade removes their attendance and scores with it.
                         foreach (string studentNumber in studentsToRemove)
                         {
                             using var removeCommand =
