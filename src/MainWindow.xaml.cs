@@ -492,6 +492,11 @@ public partial class MainWindow : Window
                     System.Windows.Controls.ContextMenuService.ContextMenuProperty,
                     assessmentColumnMenu));
 
+            headerStyle.Setters.Add(
+                new System.Windows.EventSetter(
+                    ButtonBase.ClickEvent,
+                    new RoutedEventHandler(AssessmentHeader_Click)));
+
             column.HeaderStyle = headerStyle;
 
             StudentsGrid.Columns.Add(column);
