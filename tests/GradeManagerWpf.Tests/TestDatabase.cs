@@ -32,4 +32,16 @@ internal static class TestDatabase
             Directory.Delete(DataFolder, recursive: true);
         };
     }
+
+    /// <summary>
+    /// Counts rows with a query that takes one id, for checks no service reads back.
+    /// </summary>
+    public static long Count(string sql, long id)
+    {
+        using var connection = DatabaseManager.GetConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        command.Parameters.AddWithValue("$id", id);
+        return (long)command.ExecuteScalar()!;
+    }
 }
