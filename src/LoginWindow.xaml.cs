@@ -24,7 +24,6 @@ public partial class LoginWindow : Window
     public LoginWindow()
     {
         InitializeComponent();
-        UsernameTextBox.Focus();
     }
 
     private async void SignIn_Click(object sender, RoutedEventArgs e)

@@ -20,8 +20,8 @@ internal static class Portal
         "tst" + Interlocked.Increment(ref _lastCourse);
 
     /// <summary>
-    /// One course with the given roster, as the script posts it (course codes lower-case, names
-    /// mixed case, the section as text).
+    /// One course with the given roster, as the script posts it, read back the way the window
+    /// reads the message's courses.
     /// </summary>
     public static WelnevikCourseItem Course(
         string courseCode,
