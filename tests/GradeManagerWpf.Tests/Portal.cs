@@ -60,16 +60,13 @@ internal static class Portal
     }
 
     /// <summary>
-    /// Imports a new course with the given number of students for the owner and returns the
-    /// offering id.
+    /// Imports a new course with two students, "Student A" and "Student B", for the owner and
+    /// returns the offering id.
     /// </summary>
-    public static long ImportNewOffering(long ownerUserId, int studentCount = 2)
-    {
-        var students = Enumerable.Range(1, studentCount)
-            .Select(i => (NewStudentNumber(), "Student " + (char)('A' + i - 1)))
-            .ToArray();
-
-        return WelnevikImporter.ImportOffering(
-            Course(NewCourseCode(), "1", students), "2026-2027", "Güz", ownerUserId).OfferingId;
-    }
+    public static long ImportNewOffering(long ownerUserId) =>
+        WelnevikImporter.ImportOffering(
+            Course(NewCourseCode(), "1", (NewStudentNumber(), "Student A"), (NewStudentNumber(), "Student B")),
+            "2026-2027",
+            "Güz",
+            ownerUserId).OfferingId;
 }
