@@ -227,11 +227,14 @@ namespace GradeManagerWpf.Services
 
                     // Example: the top minimum is 90, the end minimum is 70, there are five
                     // grades, and N1=N2=1. The factors 1, .75, .5, .25, 0 give 90, 85, 80, 75, 70,
-                    // and the offsets are added afterwards.
-                    baseThreshold =
+                    // and the offsets are added afterwards. The factor is a double, so the
+                    // result is rounded to the two decimals the settings window shows; otherwise
+                    // 85 would come back as 85.000000000000005 and a total of 85 would miss it.
+                    baseThreshold = Math.Round(
                         lowestThreshold +
                         ((highestThreshold - lowestThreshold) *
-                         (decimal)curveFactor);
+                         (decimal)curveFactor),
+                        2);
 
                     baseThreshold += settings.Offset;
 

@@ -61,12 +61,17 @@ public class AttendanceAndGradeTests
     public void AStraightCurveEndingAtDKeepsTheStoredMinimums()
     {
         var thresholds = _curves.GetAdjustedThresholds(new GradeCurveSettings());
+        var letterGrades = new LetterGradeService();
 
         Assert.Equal(
-            new LetterGradeService().GetAllLetterGrades()
+            letterGrades.GetAllLetterGrades()
                 .Where(g => g.LetterGrade != "F")
                 .Select(g => ((string, decimal))(g.LetterGrade, g.MinimumScore)),
-            thresholds.Select(t => (t.Key, Math.Round(t.Value, 6))));
+            thresholds.Select(t => (t.Key, t.Value)));
+        // A total on a grade's minimum gets that grade, as RefreshCourseGrid asks for it.
+        Assert.Equal(
+            new[] { "A-", "B+", "B-" },
+            new[] { 85m, 80m, 70m }.Select(total => letterGrades.GetLetterGrade(total, thresholds)));
     }
 
     [Fact]
@@ -87,7 +92,7 @@ public class AttendanceAndGradeTests
                 ["A"] = 93, ["A-"] = 87, ["B+"] = 82, ["B"] = 76, ["B-"] = 72, ["C+"] = 67,
                 ["C"] = 62, ["C-"] = 62, ["D+"] = 62, ["D"] = 57
             },
-            thresholds.ToDictionary(t => t.Key, t => Math.Round(t.Value, 6)));
+            thresholds);
 
         var letterGrades = new LetterGradeService();
         Assert.Equal("A-", letterGrades.GetLetterGrade(86.2m, thresholds));
