@@ -257,9 +257,8 @@ public partial class MainWindow : Window
 
         try
         {
-            // AddAssessment returns nothing. The refresh below goes through the double-click
-            // handler, which ignores its event arguments, reloads whichever course node is
-            // currently selected in the tree and also closes the right panel.
+            // AddAssessment returns nothing. The refresh below reloads the course the assessment
+            // was added to, whatever node the tree has selected now.
             _assessmentService.AddAssessment(
                 _selectedOfferingId.Value,
                 window.AssessmentName,
@@ -267,13 +266,7 @@ public partial class MainWindow : Window
                 window.ScoringType);
 
             // Refresh
-            OfferingTree_MouseDoubleClick(
-                OfferingTree,
-                new System.Windows.Input.MouseButtonEventArgs(
-                    System.Windows.Input.Mouse.PrimaryDevice, 0, System.Windows.Input.MouseButton.Left)
-                {
-                    RoutedEvent = System.Windows.Input.Mouse.MouseDownEvent
-                });
+            RefreshCourseGrid(_selectedOfferingId.Value);
 
             System.Windows.MessageBox.Show(
                 "Assessment added successfully.",
@@ -861,8 +854,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Reads the AssessmentColumnHeader stored as the clicked column's header to pick an
-    /// assessment; it sets only the selected id and the title text and does not open the right
-    /// panel.
+    /// assessment. While the right panel shows score entry, it opens the clicked assessment's
+    /// score entry there; otherwise it sets only the selected id and the title text.
     /// </summary>
     private void AssessmentHeader_Click(
         object sender,
@@ -884,6 +877,17 @@ public partial class MainWindow : Window
 
         if (assessment is null)
             return;
+
+        if (RightPanel.Visibility == Visibility.Visible && !_isAttendanceEntry)
+        {
+            // Reloads the panel with the clicked assessment's rows, so Save never writes the rows
+            // of the one open before under this id.
+            OpenScoreEntry_Click(
+                new MenuItem { Tag = assessmentId },
+                new RoutedEventArgs());
+
+            return;
+        }
 
         _selectedAssessmentId = assessmentId;
 
