@@ -58,7 +58,8 @@ namespace GradeManagerWpf
                 CoreWebView2_WebMessageReceived;
 
             WelnevikBrowser.CoreWebView2.Navigate(
-                "https://academics.university.example/"
+                Environment.GetEnvironmentVariable("WELNEVIK_PORTAL_URL")
+                ?? "https://academics.university.example/"
             );
         }
 
