@@ -47,12 +47,12 @@ WHERE id = $offeringId;
 
         using SqliteDataReader reader = command.ExecuteReader();
 
-        // With no row for this id, the window shows a message and closes instead of filling the
-        // fields.
+        // With no row for this id, the window shows a message and closes once it has loaded
+        // instead of filling the fields; closing in the constructor would make ShowDialog throw.
         if (!reader.Read())
         {
             MessageBox.Show("Course offering not found.");
-            Close();
+            Loaded += (_, _) => Close();
             return;
         }
 
