@@ -137,11 +137,11 @@ public partial class GradeCurveSettingsWindow : Window
             var adjustmentItem = _adjustments.First(a => a.LetterGrade == distributedGrades[index].LetterGrade);
             decimal theoreticalMinimum;
 
-            // With one curved grade, only the overall offset is added here; the row's own
-            // adjustment is not.
+            // With one curved grade there is no curve, so only the offset and the row's own
+            // adjustment are added.
             if (distributedCount == 1)
             {
-                theoreticalMinimum = aMinimum + _offset;
+                theoreticalMinimum = aMinimum + _offset + adjustmentItem.Adjustment;
             }
             else
             {

@@ -205,7 +205,7 @@ namespace GradeManagerWpf.Services
                 decimal baseThreshold;
 
                 // Count is 1 when the end grade is the top grade. Interpolating would then divide
-                // by zero, so that grade gets only the global offset.
+                // by zero, so that grade keeps its minimum and gets only the offsets.
                 if (count == 1)
                 {
                     baseThreshold = highestThreshold + settings.Offset;
@@ -237,15 +237,15 @@ namespace GradeManagerWpf.Services
                         2);
 
                     baseThreshold += settings.Offset;
-
-                    /* Apply this grade's own offset. */
-                    baseThreshold +=
-                        settings.GradeOffsets.TryGetValue(
-                            distributedGrades[i].LetterGrade,
-                            out int ownOffset)
-                            ? ownOffset
-                            : 0;
                 }
+
+                /* Apply this grade's own offset. */
+                baseThreshold +=
+                    settings.GradeOffsets.TryGetValue(
+                        distributedGrades[i].LetterGrade,
+                        out int ownOffset)
+                        ? ownOffset
+                        : 0;
 
                 thresholds[distributedGrades[i].LetterGrade] = baseThreshold;
             }
