@@ -275,10 +275,9 @@ public partial class MainWindow : Window
                 MessageBoxImage.Information);
         }
         catch (SqliteException exception)
-            when (exception.SqliteErrorCode == 19)
+            when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
-            // Error code 19 is SQLite's constraint-violation result, which this handler reports as
-            // a name clash within the course.
+            // A constraint violation is reported as a name clash within the course.
             System.Windows.MessageBox.Show(
                 "An assessment with this name already exists for this course.",
                 "Duplicate Assessment",
@@ -502,13 +501,13 @@ public partial class MainWindow : Window
         // and an empty letter grade.
         foreach (var student in students)
         {
-            decimal totalWeight = 0m;
+            decimal weightedTotal = 0m;
             bool hasGradedItem = false;
 
             // Attendance contribution.
             if (student.Attendance is not null)
             {
-                totalWeight +=
+                weightedTotal +=
                     student.Attendance.Value *
                     attendanceWeight / 100m;
 
@@ -532,20 +531,20 @@ public partial class MainWindow : Window
                     continue;
                 }
 
-                totalWeight +=
+                weightedTotal +=
                     score * assessment.AssessmentWeight / 100m;
 
                 hasGradedItem = true;
             }
 
-            student.Total = hasGradedItem ? totalWeight : null;
+            student.Total = hasGradedItem ? weightedTotal : null;
             // A manual grade is left as loaded; only automatic grades are recomputed against the
             // curved thresholds, and a null result from the grade service shows as an empty grade.
             if (!student.IsManualGrade)
             {
                 student.LetterGrade =
                     hasGradedItem
-                        ? _letterGradeService.GetLetterGrade(totalWeight, adjustedThresholds) ?? ""
+                        ? _letterGradeService.GetLetterGrade(weightedTotal, adjustedThresholds) ?? ""
                         : "";
             }
         }
@@ -737,7 +736,7 @@ public partial class MainWindow : Window
                 "Assessment updated successfully.");
         }
         catch (SqliteException exception)
-            when (exception.SqliteErrorCode == 19)
+            when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             // As when adding, SQLite's constraint-violation code is reported as a name clash
             // within the course.
@@ -1157,8 +1156,7 @@ public partial class MainWindow : Window
 
                     // Statistics are rebuilt from every row in the panel, not only the edited one.
                     var currentRows =
-                        ((System.Collections.IEnumerable)
-                            AssessmentScoresGrid.ItemsSource)
+                        AssessmentScoresGrid.ItemsSource
                         .Cast<AssessmentQuestionScoreRow>()
                         .ToList();
 
@@ -1234,7 +1232,7 @@ public partial class MainWindow : Window
                 }
 
                 var entries =
-                    ((System.Collections.IEnumerable)AssessmentScoresGrid.ItemsSource)
+                    AssessmentScoresGrid.ItemsSource
                     .Cast<AttendanceEntryRow>()
                     .ToList();
 
@@ -1331,8 +1329,7 @@ public partial class MainWindow : Window
             if (assessment.ScoringType == "question")
             {
                 var rows =
-                    ((System.Collections.IEnumerable)
-                        AssessmentScoresGrid.ItemsSource)
+                    AssessmentScoresGrid.ItemsSource
                     .Cast<AssessmentQuestionScoreRow>()
                     .ToList();
 
@@ -1343,8 +1340,7 @@ public partial class MainWindow : Window
             else
             {
                 var rows =
-                    ((System.Collections.IEnumerable)
-                        AssessmentScoresGrid.ItemsSource)
+                    AssessmentScoresGrid.ItemsSource
                     .Cast<AssessmentScoreRow>()
                     .ToList();
 
