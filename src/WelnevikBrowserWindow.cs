@@ -12,6 +12,7 @@ using GradeManagerWpf.Services;
 using Microsoft.Web.WebView2.Core;
 using System;
 using System.Collections.Generic;
+using System.Text.Json;
 using System.Windows;
 
 namespace GradeManagerWpf
@@ -282,7 +283,7 @@ namespace GradeManagerWpf
             // The script posts the output of JSON.stringify, so the message arrives as a string
             // that parses back into the object the script built.
             using var document =
-                System.Text.Json.JsonDocument.Parse(
+                JsonDocument.Parse(
                     e.TryGetWebMessageAsString()
                 );
 
@@ -316,9 +317,8 @@ namespace GradeManagerWpf
             // total_students and failed_offerings, and each course's department and faculty have
             // no matching property and go unused.
             var courses =
-                System.Text.Json.JsonSerializer.Deserialize<
-                    List<WelnevikCourseItem>
-                >(root.GetProperty("courses").GetRawText());
+                JsonSerializer.Deserialize<List<WelnevikCourseItem>>(
+                    root.GetProperty("courses").GetRawText());
 
             if (courses == null || courses.Count == 0)
             {

@@ -3,6 +3,10 @@
  * WelnevikImporter. It holds no WebView2 code, so the non-UI code compiles without WPF.
  */
 #nullable disable
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+using GradeManagerWpf.Models;
+
 namespace GradeManagerWpf
 {
     /// <summary>
@@ -16,54 +20,36 @@ namespace GradeManagerWpf
         /// </summary>
         public bool IsSelected { get; set; } = true;
 
-        [System.Text.Json.Serialization.JsonPropertyName(
-            "course_code"
-        )]
+        [JsonPropertyName("course_code")]
         public string CourseCode { get; set; } = "";
 
-        [System.Text.Json.Serialization.JsonPropertyName(
-            "course_name"
-        )]
+        [JsonPropertyName("course_name")]
         public string CourseName { get; set; } = "";
 
-        [System.Text.Json.Serialization.JsonPropertyName(
-            "section"
-        )]
+        [JsonPropertyName("section")]
         public string Section { get; set; } = "";
 
-        [System.Text.Json.Serialization.JsonPropertyName(
-            "lecturer"
-        )]
+        [JsonPropertyName("lecturer")]
         public string Lecturer { get; set; } = "";
 
-        [System.Text.Json.Serialization.JsonPropertyName(
-            "student_count"
-        )]
+        [JsonPropertyName("student_count")]
         public int StudentCount { get; set; }
 
         /// <summary>
         /// Null when the student request succeeded; otherwise the script's error text, which shows
         /// in the grid's Error column and blocks import of the course.
         /// </summary>
-        [System.Text.Json.Serialization.JsonPropertyName(
-            "student_error"
-        )]
+        [JsonPropertyName("student_error")]
         public string StudentError { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName(
-            "students"
-        )]
-        public System.Collections.Generic.List<
-            GradeManagerWpf.Models.WelnevikStudentItem
-        > Students { get; set; } = new();
+        [JsonPropertyName("students")]
+        public List<WelnevikStudentItem> Students { get; set; } = new();
 
         /// <summary>
         /// The portal record's Id, the same value the script sent as OgretimYiliDersId when it
         /// fetched the students.
         /// </summary>
-        [System.Text.Json.Serialization.JsonPropertyName(
-            "offering_id"
-        )]
+        [JsonPropertyName("offering_id")]
         public int OfferingId { get; set; }
     }
 }
