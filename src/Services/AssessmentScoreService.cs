@@ -72,7 +72,7 @@ ORDER BY s.full_name;";
 
                     Score =
                         reader.IsDBNull(3)
-                            ? (decimal?)null
+                            ? null
                             : (decimal)reader.GetDouble(3)
                 });
         }
@@ -132,7 +132,7 @@ DO UPDATE SET score = excluded.score;";
 
             pScore.Value =
                 row.Score.HasValue
-                    ? (object)(double)row.Score.Value
+                    ? (double)row.Score.Value
                     : DBNull.Value;
 
             command.ExecuteNonQuery();

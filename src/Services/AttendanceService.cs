@@ -69,7 +69,7 @@ ORDER BY s.full_name;";
 
                     AttendedClasses =
                         reader.IsDBNull(3)
-                            ? (int?)null
+                            ? null
                             : reader.GetInt32(3)
                 });
         }

@@ -155,8 +155,8 @@ WHERE offering_id = $offeringId
     /// the read see the uncommitted upserts.
     /// </summary>
     private List<LearningOutcomeItem> GetLearningOutcomesInTransaction(
-        Microsoft.Data.Sqlite.SqliteConnection connection,
-        Microsoft.Data.Sqlite.SqliteTransaction transaction,
+        SqliteConnection connection,
+        SqliteTransaction transaction,
         long offeringId)
     {
         using SqliteCommand command = connection.CreateCommand();

@@ -213,7 +213,7 @@ namespace GradeManagerWpf.Services
                 else
                 {
                     decimal t =
-                        (decimal)i / (decimal)(count - 1);
+                        (decimal)i / (count - 1);
 
                     // The factor is (1 - t^N2)^(1/N1). It falls from 1 at t=0 to 0 at t=1, so the
                     // top grade keeps the highest minimum and the end grade keeps its own. N1=N2=1
