@@ -111,64 +111,13 @@ public partial class GradeCurveSettingsWindow : Window
             return;
         }
 
-        var grades = _letterGradeService.GetAllLetterGrades()
-            .Where(g => g.LetterGrade != "F")
-            .ToList();
+        // The service curves the settings these controls describe, so the preview shows the same
+        // thresholds that grading will use, rounded as it rounds them.
+        var thresholds = _gradeCurveService.GetAdjustedThresholds(CreateSettings(n1, n2, endGrade));
 
-        var endIndex = grades.FindIndex(g => g.LetterGrade == endGrade);
-        if (endIndex < 0)
+        foreach (var adjustmentItem in _adjustments)
         {
-            return;
-        }
-
-        // Only grades up to and including the end grade are spread along the curve; the ones after
-        // it are handled below.
-        var distributedGrades = grades.Take(endIndex + 1).ToList();
-        var aMinimum = (decimal)distributedGrades[0].MinimumScore;
-        var minimumGradeScore = (decimal)distributedGrades[^1].MinimumScore;
-        var distributedCount = distributedGrades.Count;
-
-        // The curve runs from the first grade's minimum down to the end grade's minimum: threshold
-        // = min + (first - min) * (1 - r^N2)^(1/N1) + offset + adjustment, with r =
-        // index/(count-1). With N1 = N2 = 1, four grades, first 90 and min 60, r is 0, 1/3, 2/3, 1
-        // and the thresholds are 90, 80, 70, 60.
-        for (var index = 0; index < distributedCount; index++)
-        {
-            var adjustmentItem = _adjustments.First(a => a.LetterGrade == distributedGrades[index].LetterGrade);
-            decimal theoreticalMinimum;
-
-            // With one curved grade there is no curve, so only the offset and the row's own
-            // adjustment are added.
-            if (distributedCount == 1)
-            {
-                theoreticalMinimum = aMinimum + _offset + adjustmentItem.Adjustment;
-            }
-            else
-            {
-                var ratio = (decimal)index / (distributedCount - 1);
-                // The powers are computed in double, then converted back to decimal for the sum.
-                var normalizedInverseCdf = Math.Pow(1 - Math.Pow((double)ratio, (double)n2), 1.0 / (double)n1);
-                theoreticalMinimum = minimumGradeScore
-                    + ((aMinimum - minimumGradeScore) * (decimal)normalizedInverseCdf)
-                    + _offset
-                    + adjustmentItem.Adjustment;
-            }
-
-            adjustmentItem.AdjustedThreshold = theoreticalMinimum;
-        }
-
-        // Grades past the end grade take the end grade's adjusted threshold plus their own
-        // adjustment; the offset is not added again because it is already in that threshold. For
-        // example, an end threshold of 62 and an adjustment of -1 give 61.
-        if (endIndex < grades.Count - 1)
-        {
-            var endAdjustedThreshold = _adjustments.First(a => a.LetterGrade == grades[endIndex].LetterGrade).AdjustedThreshold;
-
-            foreach (var grade in grades.Skip(endIndex + 1))
-            {
-                var adjustmentItem = _adjustments.First(a => a.LetterGrade == grade.LetterGrade);
-                adjustmentItem.AdjustedThreshold = endAdjustedThreshold + adjustmentItem.Adjustment;
-            }
+            adjustmentItem.AdjustedThreshold = thresholds[adjustmentItem.LetterGrade];
         }
 
         // Regenerates the list rows so the new AdjustedThreshold values are shown.
@@ -329,8 +278,19 @@ public partial class GradeCurveSettingsWindow : Window
             return;
         }
 
-        // GradeOffsets stores every row's adjustment, including rows past the end grade.
-        var settings = new GradeCurveSettings
+        _gradeCurveService.SaveSettings(_offeringId, CreateSettings(n1, n2, endGrade));
+        // Only Save sets DialogResult; Cancel closes without setting it.
+        DialogResult = true;
+        Close();
+    }
+
+    /// <summary>
+    /// Builds the settings the controls describe; GradeOffsets holds every row's adjustment,
+    /// including rows past the end grade.
+    /// </summary>
+    private GradeCurveSettings CreateSettings(decimal n1, decimal n2, string endGrade)
+    {
+        return new GradeCurveSettings
         {
             N1 = n1,
             N2 = n2,
@@ -338,11 +298,6 @@ public partial class GradeCurveSettingsWindow : Window
             DistributionEndGrade = endGrade,
             GradeOffsets = _adjustments.ToDictionary(item => item.LetterGrade, item => item.Adjustment),
         };
-
-        _gradeCurveService.SaveSettings(_offeringId, settings);
-        // Only Save sets DialogResult; Cancel closes without setting it.
-        DialogResult = true;
-        Close();
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e)
